@@ -192,6 +192,12 @@ public class MaintenanceService
         };
     }
 
+    // When the window's current occurrence ends, or null when it is not active now.
+    public DateTime? ActiveWindowEnd(MaintenanceWindow w, DateTime nowUtc) => throw new NotImplementedException();
+
+    // When the window's next occurrence ends, or null when none is to come.
+    public DateTime? NextWindowEnd(MaintenanceWindow w, DateTime nowUtc) => throw new NotImplementedException();
+
     public static string ScopeLabel(MaintenanceWindow w) =>
         w.ScopeKind switch
         {
@@ -353,7 +359,7 @@ public class MaintenanceService
     // Start a one-shot window now (Start Maintenance). The duration is
     // clamped to between one minute and a week; the window starts now.
     public MaintenanceWindow StartNow(string scopeKind, string scopeValue, int minutes,
-        bool pauseRemediation, string actor, bool verifyReturn = true)
+        bool pauseRemediation, string? createdBy, bool verifyReturn = true)
     {
         var w = new MaintenanceWindow
         {
@@ -366,7 +372,7 @@ public class MaintenanceService
             DurationMinutes = Math.Clamp(minutes, 1, 7 * 1440),
             PauseRemediation = pauseRemediation,
             VerifyReturn = verifyReturn,
-            CreatedBy = actor,
+            CreatedBy = createdBy,
         };
         w.Id = Create(w);
         return w;
@@ -495,6 +501,6 @@ public class MaintenanceService
         var pauses = settings.GetValue("maintenance_pause_remediation") == "true";
         // Migrated windows are attributed to "upgrade" and do not verify return, since they
         // replace a setting that had no such check.
-        StartNow("fleet", null, minutes, pauses, actor: "upgrade", verifyReturn: false);
+        StartNow("fleet", null, minutes, pauses, createdBy: "upgrade", verifyReturn: false);
     }
 }

@@ -9,6 +9,7 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.Data.Sqlite;
 using Stoker.Hub;
+using Stoker.Hub.Controllers;
 using Stoker.Shared;
 
 // The same file runs as a console and as a Windows service.
@@ -535,7 +536,7 @@ public class Program
 
             var auth = request.Headers.TryGetValue("X-Api-Key", out var key)
                 ? settings.AuthorizeAgent(key.ToString(), snapshot.AgentId)
-                : SettingsService.AgentAuth.MissingKey;
+                : SettingsService.AgentAuth.Invalid;
             if (auth == SettingsService.AgentAuth.WrongAgent)
             {
                 // 403, not 401: the key is valid, it just belongs to somebody else
@@ -546,7 +547,7 @@ public class Program
                         "or an attempt to impersonate one. Generate a separate key per machine.");
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
-            if (auth == SettingsService.AgentAuth.MissingKey)
+            if (auth == SettingsService.AgentAuth.Invalid)
             {
                 // only flag a machine the hub already knows — a scanner with a made-up ID is just
                 // Internet background noise
@@ -745,7 +746,7 @@ public class Program
         {
             var auth = request.Headers.TryGetValue("X-Api-Key", out var key)
                 ? settings.AuthorizeAgent(key.ToString(), agentId)
-                : SettingsService.AgentAuth.MissingKey;
+                : SettingsService.AgentAuth.Invalid;
             if (auth == SettingsService.AgentAuth.WrongAgent) return Results.StatusCode(StatusCodes.Status403Forbidden);
             if (auth != SettingsService.AgentAuth.Ok) return Results.Unauthorized();
 
@@ -933,7 +934,7 @@ public class Program
 
         app.MapGet("/api/tags", (TagService tags) =>
             // the distinct set with the number of machines carrying each
-            Results.Json(tags.Catalog().Select(t => new { tag = t.Tag, machines = t.Machines }), json));
+            Results.Json(tags.Catalog().Select(t => new { tag = t.Tag, machines = t.Count }), json));
 
         app.MapPut("/api/agents/{id}/tags", (string id, TagsBody body, TagService tags, EventService events, AuthService auth, HttpContext ctx) =>
         {
@@ -1010,7 +1011,7 @@ public class Program
 
         app.MapDelete("/api/maintenance", (MaintenanceService m, EventService events) =>
         {
-            if (m.EndNow() > 0)
+            if (m.EndNow(null) > 0)
                 events.Record("hub", EventSeverity.Info, "maintenance.end", "Maintenance mode ended. Monitoring and alerts resumed.");
             return Results.Json(m.Status(), json);
         });
@@ -1025,10 +1026,9 @@ public class Program
                 displayZone = TimeZoneInfo.Local.Id,
                 windows = m.Windows().Select(w => new
                 {
-                    w.Id, w.Name, scope = w.Scope.ToString().ToLowerInvariant(), w.ScopeTarget,
-                    schedule = w.Schedule.ToString().ToLowerInvariant(), w.At, w.EndAt, days = w.DaysCsv ?? "", dayOfMonth = w.DayOfMonth ?? 0,
-                    w.DurationMinutes, w.PauseRemediation, w.MuteAlerts, w.RestartWindow, w.MaxRestartsInWindow,
-                    w.Reason, w.Enabled, w.CreatedBy, w.UpdatedUtc, w.NextStartUtc,
+                    w.Id, w.Name, w.ScopeKind, w.ScopeValue, w.Recurrence, w.StartSpec, w.OffsetDays, w.Timezone,
+                    w.DurationMinutes, w.PauseRemediation, w.VerifyReturn, w.MuteDisk, w.GraceMinutes, w.IgnoreServices,
+                    w.Enabled, w.CreatedBy,
                     activeUntil = m.ActiveWindowEnd(w, now),
                     nextEndsUtc = m.NextWindowEnd(w, now),
                 })
