@@ -193,10 +193,10 @@ public class MaintenanceService
     }
 
     // When the window's current occurrence ends, or null when it is not active now.
-    public DateTime? ActiveWindowEnd(MaintenanceWindow w, DateTime nowUtc) => throw new NotImplementedException();
+    public DateTime? ActiveWindowEnd(MaintenanceWindow w, DateTime nowUtc) => w.ActiveOccurrence(nowUtc)?.ends;
 
     // When the window's next occurrence ends, or null when none is to come.
-    public DateTime? NextWindowEnd(MaintenanceWindow w, DateTime nowUtc) => throw new NotImplementedException();
+    public DateTime? NextWindowEnd(MaintenanceWindow w, DateTime nowUtc) => w.NextOccurrence(nowUtc)?.ends;
 
     public static string ScopeLabel(MaintenanceWindow w) =>
         w.ScopeKind switch
