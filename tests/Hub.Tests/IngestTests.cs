@@ -1,0 +1,248 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.Configuration;
+using Stoker.Shared;
+
+namespace Stoker.Hub.Tests;
+
+public class IngestTests
+{
+    [Fact]
+    public async Task Keys_bind_to_their_first_agent_and_a_revoked_key_is_refused()
+    {
+        using var hub = new TestHub();
+        var admin = await hub.Admin();
+        var key = await hub.NewApiKey(admin, "k1");
+        var c = hub.Client();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await H.Ingest(c, null, H.Snap("a1"))).StatusCode);
+
+        var ack = await (await H.Ingest(c, key, H.Snap("a1"))).Json();
+        Assert.Equal(JsonValueKind.Null, ack.GetProperty("ruleVersion").ValueKind);
+        Assert.Equal(JsonValueKind.Null, ack.GetProperty("remediationPausedUntilUtc").ValueKind);
+        Assert.Equal(HttpStatusCode.Forbidden, (await H.Ingest(c, key, H.Snap("a2"))).StatusCode);
+        Assert.Single(await H.Events(admin, "agent.key_mismatch"));
+
+        // the agent's config poll: no hub rules yet, and the key stays the agent's own
+        var cfg = await (await H.Send(c, HttpMethod.Get, "/api/agent-config?agentId=a1", key)).Json();
+        Assert.Equal(JsonValueKind.Null, cfg.GetProperty("version").ValueKind);
+        Assert.Equal(JsonValueKind.Null, cfg.GetProperty("rules").ValueKind);
+        Assert.Equal(HttpStatusCode.Forbidden, (await H.Send(c, HttpMethod.Get, "/api/agent-config?agentId=a2", key)).StatusCode);
+
+        var k = (await admin.Json("/api/keys")).EnumerateArray().Single();
+        Assert.Equal("k1", k.GetProperty("name").GetString());
+        Assert.Equal("a1", k.GetProperty("bound").GetString());
+        long id = k.GetProperty("id").GetInt64();
+        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/keys/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/keys/{id}")).StatusCode);
+        Assert.True((await admin.Json("/api/keys"))[0].GetProperty("revoked").GetBoolean());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await H.Ingest(c, key, H.Snap("a1"))).StatusCode);
+        Assert.Single(await H.Events(admin, "agent.unauthorized"));
+        // the machine is marked, and rules it can no longer fetch are refused
+        Assert.True((await admin.Json("/api/agents"))[0].GetProperty("unauthorized").GetBoolean());
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.PutAsJsonAsync("/api/agents/a1/rules", new[] { new { name = "svc" } })).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_report_registers_the_agent_and_stores_its_metrics_tags_events_and_disk_state()
+    {
+        using var hub = new TestHub();
+        var admin = await hub.Admin();
+        var key = await hub.NewApiKey(admin);
+        var c = hub.Client();
+        var s = H.Snap("a1");
+        s.Tags = ["Prod Web", "db"];
+        s.Events =
+        [
+            new() { Type = "service.down", Severity = EventSeverity.Warning, Message = "Service 'Spooler' is stopped.", TimestampUtc = DateTime.UtcNow.AddMinutes(-1) },
+            new() { Type = "custom.note", Message = "hello", Subject = "Own" },
+        ];
+        s.System.Disks =
+        [
+            new() { Name = "C:", TotalGb = 500, UsedGb = 490 },  // 98% used, 10 GB free
+            new() { Name = "D:", TotalGb = 1000, UsedGb = 920 }, // 92% used, 80 GB free
+            new() { Name = "E:", TotalGb = 4, UsedGb = 4 },      // below IgnoreSmallerThanGb
+        ];
+        (await H.Ingest(c, key, s)).EnsureSuccessStatusCode();
+
+        Assert.Single(await H.Events(admin, "agent.registered"));
+        Assert.Equal("Spooler", (await H.Events(admin, "service.down")).Single().GetProperty("subject").GetString());
+        Assert.Equal("Own", (await H.Events(admin, "custom.note")).Single().GetProperty("subject").GetString());
+        Assert.Equal("C:", (await H.Events(admin, "disk.critical")).Single().GetProperty("subject").GetString());
+        Assert.Equal("D:", (await H.Events(admin, "disk.low")).Single().GetProperty("subject").GetString());
+        var point = (await admin.Json("/api/agents/a1/history")).EnumerateArray().Single();
+        Assert.Equal(12, point.GetProperty("cpu").GetDouble());
+        Assert.Equal(4000, point.GetProperty("memUsed").GetDouble());
+        Assert.Equal("db:1,prod-web:1", await H.Catalog(admin));
+
+        // a second report: self-declared tags count on registration only; an unchanged disk raises nothing new
+        s.Tags = ["other"];
+        s.Events = [];
+        (await H.Ingest(c, key, s)).EnsureSuccessStatusCode();
+        Assert.Equal("db:1,prod-web:1", await H.Catalog(admin));
+        Assert.Single(await H.Events(admin, "agent.registered"));
+        Assert.Single(await H.Events(admin, "disk.critical"));
+        Assert.Single(await H.Events(admin, "disk.low"));
+        Assert.Equal(2, (await admin.Json("/api/agents/a1/history")).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Local_maintenance_opens_a_window_that_pauses_remediation_and_mutes_alerts()
+    {
+        using var web = new LocalHttp();
+        using var hub = new TestHub();
+        var admin = await hub.Admin();
+        (await admin.PutAsJsonAsync("/api/settings/alerts", new { minSeverity = "Warning", repeatMinutes = 15, webhook = new { url = web.Url } })).EnsureSuccessStatusCode();
+        string k1 = await hub.NewApiKey(admin), k2 = await hub.NewApiKey(admin);
+        var c = hub.Client();
+        var s = H.Snap("a1");
+        s.LocalMaintenanceUntilUtc = DateTime.UtcNow.AddMinutes(10);
+        var ack = await (await H.Ingest(c, k1, s)).Json();
+        var paused = ack.GetProperty("remediationPausedUntilUtc").GetDateTime().ToUniversalTime();
+        Assert.InRange(paused, DateTime.UtcNow.AddMinutes(9), DateTime.UtcNow.AddMinutes(11));
+        (await H.Ingest(c, k1, s)).EnsureSuccessStatusCode(); // already covered: no second window
+        Assert.Single(await H.Events(admin, "maintenance.start"));
+        var m = await admin.Json("/api/maintenance");
+        Assert.True(m.GetProperty("windowActive").GetBoolean());
+        Assert.Equal("a1", m.GetProperty("agents").EnumerateArray().Single().GetProperty("id").GetString());
+
+        // a warning from the covered machine stays quiet, the same from another one is sent
+        s.Events = [new() { Type = "service.down", Severity = EventSeverity.Warning, Message = "Service 'A1svc' is stopped." }];
+        (await H.Ingest(c, k1, s)).EnsureSuccessStatusCode();
+        var o = H.Snap("a2");
+        o.Events = [new() { Type = "service.down", Severity = EventSeverity.Warning, Message = "Service 'A2svc' is stopped." }];
+        (await H.Ingest(c, k2, o)).EnsureSuccessStatusCode();
+        await H.Until(() => Task.FromResult(web.Bodies.Any(b => b.Contains("A2svc"))));
+        await H.Until(async () => (await H.Events(admin, "alert.webhook")).Count == 1);
+        Assert.DoesNotContain(web.Bodies, b => b.Contains("A1svc"));
+    }
+
+    [Fact]
+    public async Task A_trial_admits_every_agent_and_an_expired_trial_admits_one()
+    {
+        using (var fresh = new TestHub())
+        {
+            var admin = await fresh.Admin();
+            var lic = await admin.Json("/api/license");
+            Assert.Equal("Trial", lic.GetProperty("state").GetString());
+            Assert.Equal(30, lic.GetProperty("trialDaysLeft").GetInt32());
+            Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/license", new { key = "STOKER-AAAA.BBBB" })).StatusCode);
+            Assert.Equal("Trial", (await (await admin.DeleteAsync("/api/license")).Json()).GetProperty("state").GetString());
+            foreach (var id in new[] { "t1", "t2", "t3" })
+                (await H.Ingest(fresh.Client(), await fresh.NewApiKey(admin), H.Snap(id))).EnsureSuccessStatusCode();
+        }
+
+        // the trial clock anchors to the oldest row, so a database with 40-day-old data is past it
+        var path = Path.Combine(Path.GetTempPath(), "stoker-old-" + Guid.NewGuid().ToString("N") + ".db");
+        var db = new Db(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Database:Path"] = path }).Build());
+        EventService.Insert(db, "hub", EventSeverity.Info, "test.old", "old row", DateTime.UtcNow.AddDays(-40));
+        using var hub = new TestHub(path);
+        var a = await hub.Admin();
+        var status = await a.Json("/api/license");
+        Assert.Equal("Free", status.GetProperty("state").GetString());
+        Assert.Equal(1, status.GetProperty("maxAgents").GetInt32());
+        var c = hub.Client();
+        string k1 = await hub.NewApiKey(a), k2 = await hub.NewApiKey(a);
+        (await H.Ingest(c, k1, H.Snap("a1"))).EnsureSuccessStatusCode();
+        for (int i = 0; i < 2; i++)
+        {
+            var r = await H.Ingest(c, k2, H.Snap("a2"));
+            Assert.Equal(HttpStatusCode.Forbidden, r.StatusCode);
+            Assert.Contains("agent limit reached", await r.Content.ReadAsStringAsync());
+        }
+        Assert.Single(await H.Events(a, "license.limit")); // one event per refused agent
+        Assert.Equal(HttpStatusCode.OK, (await H.Ingest(c, k1, H.Snap("a1"))).StatusCode); // the first keeps reporting
+    }
+}
+
+/// <summary>Helpers for driving the hub the way an agent and the dashboard do.</summary>
+internal static class H
+{
+    public static AgentSnapshot Snap(string id) => new()
+    {
+        AgentId = id, Hostname = id + "-host", TimestampUtc = DateTime.UtcNow,
+        System = new SystemStats { CpuPercent = 12, MemTotalMb = 8000, MemUsedMb = 4000 },
+    };
+
+    public static Task<HttpResponseMessage> Send(HttpClient c, HttpMethod method, string url, string? key, object? body = null)
+    {
+        var req = new HttpRequestMessage(method, url) { Content = body is null ? null : JsonContent.Create(body) };
+        if (key is not null) req.Headers.Add("X-Api-Key", key);
+        return c.SendAsync(req);
+    }
+
+    public static Task<HttpResponseMessage> Ingest(HttpClient c, string? key, AgentSnapshot s) => Send(c, HttpMethod.Post, "/api/ingest", key, s);
+
+    public static async Task<JsonElement> Json(this HttpResponseMessage r)
+    {
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {await r.Content.ReadAsStringAsync()}");
+        return await r.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    public static async Task<JsonElement> Json(this HttpClient c, string url) => await (await c.GetAsync(url)).Json();
+
+    /// <summary>The logged events of one type, newest first.</summary>
+    public static async Task<List<JsonElement>> Events(HttpClient admin, string type) =>
+        (await admin.Json("/api/events?limit=200&q=" + Uri.EscapeDataString(type))).GetProperty("events")
+            .EnumerateArray().Where(e => e.GetProperty("type").GetString() == type).ToList();
+
+    public static async Task<string> Catalog(HttpClient admin) =>
+        string.Join(",", (await admin.Json("/api/tags")).EnumerateArray()
+            .Select(t => t.GetProperty("tag").GetString() + ":" + t.GetProperty("machines").GetInt32()));
+
+    public static async Task Until(Func<Task<bool>> done, int seconds = 20, Func<string>? why = null)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await done())
+        {
+            if (DateTime.UtcNow > deadline) Assert.Fail("Timed out waiting. " + why?.Invoke());
+            await Task.Delay(100);
+        }
+    }
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+}
+
+/// <summary>A tiny HTTP server on 127.0.0.1 that records request bodies and answers with Reply.</summary>
+internal sealed class LocalHttp : IDisposable
+{
+    readonly HttpListener _listener = new();
+    public ConcurrentQueue<string> Bodies { get; } = new();
+    public volatile string Reply = "{}";
+    public string Url { get; }
+
+    public LocalHttp()
+    {
+        Url = $"http://127.0.0.1:{H.FreePort()}/";
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                try
+                {
+                    var ctx = await _listener.GetContextAsync();
+                    Bodies.Enqueue(await new StreamReader(ctx.Request.InputStream).ReadToEndAsync());
+                    var bytes = Encoding.UTF8.GetBytes(Reply);
+                    ctx.Response.ContentType = "application/json";
+                    await ctx.Response.OutputStream.WriteAsync(bytes);
+                    ctx.Response.Close();
+                }
+                catch { return; }
+            }
+        });
+    }
+
+    public void Dispose() => _listener.Close();
+}
