@@ -6,14 +6,12 @@ namespace Stoker.Hub.Tests;
 
 public class AuthTests
 {
-    static Task<JsonElement> Json(HttpClient c, string url) => c.GetFromJsonAsync<JsonElement>(url);
-
     [Fact]
     public async Task Setup_gate_and_logout()
     {
         using var hub = new TestHub();
         var c = hub.Client();
-        Assert.True((await Json(c, "/api/auth/status")).GetProperty("needsSetup").GetBoolean());
+        Assert.True((await c.Json("/api/auth/status")).GetProperty("needsSetup").GetBoolean());
         // the gate: API calls get 401, pages go to the login page
         Assert.Equal(HttpStatusCode.Unauthorized, (await c.GetAsync("/api/events")).StatusCode);
         var page = await c.GetAsync("/");
@@ -22,7 +20,7 @@ public class AuthTests
 
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/auth/setup", new { username = "root", password = " " })).StatusCode);
         (await c.PostAsJsonAsync("/api/auth/setup", new { username = "root", password = "pw1" })).EnsureSuccessStatusCode();
-        var status = await Json(c, "/api/auth/status");
+        var status = await c.Json("/api/auth/status");
         Assert.False(status.GetProperty("needsSetup").GetBoolean());
         Assert.Equal("admin", status.GetProperty("role").GetString());
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/api/events")).StatusCode);
@@ -63,7 +61,7 @@ public class AuthTests
             new { username = "eve", password = "", role = "admin" }, new { username = "eve", password = "x", role = "root" } })
             Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/users", bad)).StatusCode);
 
-        var users = (await Json(admin, "/api/users")).EnumerateArray().ToList();
+        var users = (await admin.Json("/api/users")).EnumerateArray().ToList();
         Assert.Equal(2, users.Count);
         long adminId = users.Single(u => u.GetProperty("self").GetBoolean()).GetProperty("id").GetInt64();
         long bobId = users.Single(u => u.GetProperty("username").GetString() == "bob").GetProperty("id").GetInt64();
@@ -98,7 +96,7 @@ public class AuthTests
         var hash = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2("old-pw", salt, 1000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32);
         hub.Service<SettingsService>().SetPasswordHash($"1000.{Convert.ToBase64String(salt)}.{Convert.ToBase64String(hash)}");
         var c = hub.Client();
-        Assert.False((await Json(c, "/api/auth/status")).GetProperty("needsSetup").GetBoolean());
+        Assert.False((await c.Json("/api/auth/status")).GetProperty("needsSetup").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/auth/setup", new { username = "x", password = "y" })).StatusCode);
         (await c.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "old-pw" })).EnsureSuccessStatusCode();
         (await c.PostAsJsonAsync("/api/users", new { username = "root", password = "pw", role = "admin" })).EnsureSuccessStatusCode();

@@ -143,10 +143,7 @@ public class MaintenanceWindowTests
     public async Task AgentInsideAWindow_HasItsAlertsMuted()
     {
         using var hub = new TestHub();
-        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-        port.Stop(); // nothing listens: every send records alert.webhook.error
+        var url = $"http://127.0.0.1:{H.FreePort()}/"; // nothing listens: every send records alert.webhook.error
         hub.Service<SettingsService>().SaveAlerts(new AlertOptions { Webhook = new WebhookOptions { Url = url } });
         hub.Service<MaintenanceService>().StartNow("agent", "pc-1", 30, false, "test");
 

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 
@@ -8,20 +7,12 @@ namespace Stoker.Hub.Tests;
 
 public class RunnerTests
 {
-    static async Task Until(Func<Task<bool>> cond, int seconds = 25)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!await cond()) { Assert.True(DateTime.UtcNow < end, "timed out"); await Task.Delay(200); }
-    }
-
-    static async Task<JsonElement> Get(HttpClient c, string url) => await c.GetFromJsonAsync<JsonElement>(url);
-
     static async Task<bool> HasEvent(HttpClient c, string source, string type) =>
-        (await Get(c, "/api/events")).GetProperty("events").EnumerateArray()
+        (await c.Json("/api/events")).GetProperty("events").EnumerateArray()
             .Any(e => e.GetProperty("source").GetString() == source && e.GetProperty("type").GetString() == type);
 
     static async Task<JsonElement[]> Checks(HttpClient c) =>
-        (await Get(c, "/api/overview")).GetProperty("checks").EnumerateArray().ToArray();
+        (await c.Json("/api/overview")).GetProperty("checks").EnumerateArray().ToArray();
 
     // A client with a key of its own: a key binds to the first agent that uses it.
     static async Task<HttpClient> Agent(TestHub hub, HttpClient admin)
@@ -39,51 +30,34 @@ public class RunnerTests
     {
         using var hub = new TestHub();
         var admin = await hub.Admin();
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        var body = "hello stoker";
-        _ = Task.Run(async () =>
-        {
-            while (server.IsListening)
-                try
-                {
-                    var ctx = await server.GetContextAsync();
-                    await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
-                    ctx.Response.Close();
-                }
-                catch { }
-        });
-        var url = $"http://127.0.0.1:{port}/";
+        using var server = new LocalHttp { Reply = "hello stoker" };
+        var url = server.Url;
 
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/checks", new { name = "x", url = "ftp://x/" })).StatusCode);
         var added = await (await admin.PostAsJsonAsync("/api/checks", new { name = "web", url })).Content.ReadFromJsonAsync<JsonElement>();
         var id = added.GetProperty("id").GetInt64();
-        await Until(async () => (await Checks(admin)).Any(c => c.GetProperty("name").GetString() == "web" && c.GetProperty("up").GetBoolean() && c.GetProperty("statusCode").GetInt32() == 200));
+        await H.Until(async () => (await Checks(admin)).Any(c => c.GetProperty("name").GetString() == "web" && c.GetProperty("up").GetBoolean() && c.GetProperty("statusCode").GetInt32() == 200));
         (await admin.PostAsJsonAsync("/api/checks", new { id, name = "site", url })).EnsureSuccessStatusCode();
-        Assert.Equal("site", (await Get(admin, "/api/checks"))[0].GetProperty("name").GetString());
-        await Until(async () => (await Checks(admin)).Select(c => c.GetProperty("name").GetString()).SequenceEqual(new[] { "site" }));
+        Assert.Equal("site", (await admin.Json("/api/checks"))[0].GetProperty("name").GetString());
+        await H.Until(async () => (await Checks(admin)).Select(c => c.GetProperty("name").GetString()).SequenceEqual(new[] { "site" }));
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/checks/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/checks/{id}")).StatusCode);
-        await Until(async () => (await Checks(admin)).Length == 0);
+        await H.Until(async () => (await Checks(admin)).Length == 0);
 
         // 1 s interval, down only after two misses of the keyword in a row
         hub.Service<SettingsService>().UpsertCheck(new StoredCheck { Name = "kw", Url = url, IntervalSeconds = 1, Keyword = "stoker", FailureThreshold = 2 });
-        await Until(async () => (await Checks(admin)).Any(c => c.GetProperty("up").GetBoolean()));
-        body = "maintenance page";
+        await H.Until(async () => (await Checks(admin)).Any(c => c.GetProperty("up").GetBoolean()));
+        server.Reply = "maintenance page";
         JsonElement state = default;
-        await Until(async () => (state = (await Checks(admin)).Single()).GetProperty("error").ValueKind == JsonValueKind.String);
+        await H.Until(async () => (state = (await Checks(admin)).Single()).GetProperty("error").ValueKind == JsonValueKind.String);
         Assert.True(state.GetProperty("up").GetBoolean()); // one miss is not down yet
-        await Until(() => HasEvent(admin, "check:kw", "check.down"));
+        await H.Until(() => HasEvent(admin, "check:kw", "check.down"));
         state = (await Checks(admin)).Single();
         Assert.False(state.GetProperty("up").GetBoolean());
         Assert.Contains("stoker", state.GetProperty("error").GetString());
-        body = "stoker is back";
-        await Until(() => HasEvent(admin, "check:kw", "check.recovered"));
+        server.Reply = "stoker is back";
+        await H.Until(() => HasEvent(admin, "check:kw", "check.recovered"));
         Assert.True((await Checks(admin)).Single().GetProperty("up").GetBoolean());
-        server.Stop();
     }
 
     [Fact]
@@ -93,8 +67,8 @@ public class RunnerTests
         var admin = await hub.Admin();
         var agent = await Agent(hub, admin);
         (await Report(agent, "a1")).EnsureSuccessStatusCode();
-        await Until(() => HasEvent(admin, "agent:a1", "agent.offline"), 10);
-        Assert.False((await Get(admin, "/api/overview")).GetProperty("agents")[0].GetProperty("online").GetBoolean());
+        await H.Until(() => HasEvent(admin, "agent:a1", "agent.offline"), 10);
+        Assert.False((await admin.Json("/api/overview")).GetProperty("agents")[0].GetProperty("online").GetBoolean());
         (await Report(agent, "a1")).EnsureSuccessStatusCode();
         Assert.True(await HasEvent(admin, "agent:a1", "agent.online"));
     }
@@ -114,14 +88,14 @@ public class RunnerTests
             VerifyReturn = true, GraceMinutes = 0, IgnoreServices = "noise, other",
         });
         JsonElement[] runs = [];
-        await Until(async () =>
+        await H.Until(async () =>
         {
             // "ok" and "down" keep reporting, with services stopped once the runs are claimed;
             // "gone" falls silent
             var stop = runs.Length == 3 ? "Stopped" : "Running";
             await Report(ok, "ok", ("Spooler", "Running"), ("Noise", stop));
             await Report(down, "down", ("Spooler", stop));
-            runs = (await Get(admin, "/api/maintenance/runs")).GetProperty("runs").EnumerateArray().ToArray();
+            runs = (await admin.Json("/api/maintenance/runs")).GetProperty("runs").EnumerateArray().ToArray();
             return runs.Length == 3 && runs.All(r => r.GetProperty("closedUtc").ValueKind == JsonValueKind.String);
         });
         JsonElement Run(string a) => runs.Single(r => r.GetProperty("agentId").GetString() == a);
