@@ -13,7 +13,7 @@ public class MaintenanceWindowTests
         new() { Recurrence = rec, StartSpec = start, DurationMinutes = minutes, Timezone = tz, OffsetDays = offset };
 
     [Fact]
-    public void OneShot_IsActiveFromStartUntilItsEnd_AndNeverWhileDisabled()
+    public void A_one_shot_is_active_from_its_start_until_its_end_and_never_while_disabled()
     {
         var w = W(null, Db.Iso(U("2026-12-13T10:00:00Z")), 60);
         Assert.Equal((U("2026-12-13T10:00:00Z"), U("2026-12-13T11:00:00Z")), w.ActiveOccurrence(U("2026-12-13T10:30:00Z")));
@@ -24,7 +24,7 @@ public class MaintenanceWindowTests
     }
 
     [Fact]
-    public void Daily_RunsPastLocalMidnight_AndFollowsDst()
+    public void Daily_runs_past_local_midnight_and_follows_daylight_saving()
     {
         // 23:00 Berlin for 2 h: CET (UTC+1) on 28 March 2026, CEST (UTC+2) from the 29th.
         var w = W("daily", "23:00", 120, "Europe/Berlin");
@@ -34,7 +34,7 @@ public class MaintenanceWindowTests
     }
 
     [Fact]
-    public void Weekly_CoversOnlyTheListedDays()
+    public void Weekly_covers_only_the_listed_days()
     {
         var w = W("weekly:mon,thu", "02:00", 60);
         Assert.NotNull(w.ActiveOccurrence(U("2026-12-14T02:30:00Z"))); // Monday
@@ -43,7 +43,7 @@ public class MaintenanceWindowTests
     }
 
     [Fact]
-    public void Monthly_DayOfMonth_UsesTheLastDayOfShorterMonths()
+    public void Monthly_day_of_month_uses_the_last_day_of_shorter_months()
     {
         var w = W("monthly:15", "22:00", 180);
         Assert.Equal(U("2027-02-15T22:00:00Z"), w.ActiveOccurrence(U("2027-02-16T00:30:00Z"))?.start);
@@ -54,7 +54,7 @@ public class MaintenanceWindowTests
     }
 
     [Fact]
-    public void Monthly_NthWeekday_PlusOffset_IsTheSaturdayAfterPatchTuesday()
+    public void Monthly_nth_weekday_plus_offset_is_the_saturday_after_the_second_tuesday()
     {
         // 2nd Tuesday of December 2026 is the 8th; +4 days is Saturday the 12th, 10:00 CET = 09:00Z.
         var w = W("monthly:2tue", "10:00", 240, "Europe/Berlin", offset: 4);
@@ -64,7 +64,7 @@ public class MaintenanceWindowTests
     }
 
     [Fact]
-    public void Validate_RefusesWhatCannotBeScheduled()
+    public void Validate_refuses_what_cannot_be_scheduled()
     {
         Assert.Null(Schedule.Validate(W("monthly:2tue", "02:00", 60, "W. Europe Standard Time", 4)));
         Assert.Null(Schedule.Validate(W(null, Db.Iso(DateTime.UtcNow), 60)));
@@ -85,7 +85,7 @@ public class MaintenanceWindowTests
         (await c.GetFromJsonAsync<JsonElement>("/api/maintenance/windows")).GetProperty("windows");
 
     [Fact]
-    public async Task FleetMaintenance_TurnsOnAsAOneShot_AndOff()
+    public async Task Fleet_maintenance_turns_on_as_a_one_shot_and_off()
     {
         using var hub = new TestHub();
         var c = await hub.Admin();
@@ -103,7 +103,7 @@ public class MaintenanceWindowTests
     }
 
     [Fact]
-    public async Task Windows_CreateEditEnableExtendDelete()
+    public async Task Windows_are_created_edited_enabled_extended_and_deleted()
     {
         using var hub = new TestHub();
         var c = await hub.Admin();
@@ -140,7 +140,7 @@ public class MaintenanceWindowTests
     }
 
     [Fact]
-    public async Task AgentInsideAWindow_HasItsAlertsMuted()
+    public async Task An_agent_inside_a_window_has_its_alerts_muted()
     {
         using var hub = new TestHub();
         var url = $"http://127.0.0.1:{H.FreePort()}/"; // nothing listens: every send records alert.webhook.error
