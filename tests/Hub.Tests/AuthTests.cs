@@ -12,11 +12,8 @@ public class AuthTests
         using var hub = new TestHub();
         var c = hub.Client();
         Assert.True((await c.Json("/api/auth/status")).GetProperty("needsSetup").GetBoolean());
-        // the gate: API calls get 401, pages go to the login page
+        // the gate: API calls get 401 (the redirect of pages is in PageTests)
         Assert.Equal(HttpStatusCode.Unauthorized, (await c.GetAsync("/api/events")).StatusCode);
-        var page = await c.GetAsync("/");
-        Assert.Equal(HttpStatusCode.Redirect, page.StatusCode);
-        Assert.Equal("/login.html", page.Headers.Location!.OriginalString);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/auth/setup", new { username = "root", password = " " })).StatusCode);
         (await c.PostAsJsonAsync("/api/auth/setup", new { username = "root", password = "pw1" })).EnsureSuccessStatusCode();
