@@ -380,8 +380,9 @@ public class MaintenanceService
 
     // End now: shorten each covering active one-shot so it comes due now
     // (auditable by its duration change); recurring windows are
-    // untouched. Returns how many were ended.
-    public int EndNow(string? agentId)
+    // untouched. A createdBy keeps it to the windows that creator opened.
+    // Returns how many were ended.
+    public int EndNow(string? agentId, string? createdBy = null)
     {
         var now = DateTime.UtcNow;
         var ended = new List<(MaintenanceWindow w, DateTime start)>();
@@ -390,7 +391,7 @@ public class MaintenanceService
         var scopeTags = agentId == null ? null : _tags.ForAgent(agentId);
         foreach (var w in Windows())
         {
-            if (!w.IsOneShot) continue;
+            if (!w.IsOneShot || (createdBy != null && w.CreatedBy != createdBy)) continue;
             var occ = w.ActiveOccurrence(now);
             if (occ == null) continue;
             // A null agentId skips the scope test, so every active one-shot window ends, whatever

@@ -698,6 +698,11 @@ public class Program
                         "(started on the machine itself). Alerts muted and auto-restart held.");
                 }
             }
+            // no local maintenance reported (`maintenance stop`, or it ran out): the window its
+            // command line opened ends now; pauses and windows set on the hub stay
+            else if (maintenance.EndNow(snapshot.AgentId, createdBy: "agent CLI") > 0)
+                events.Record("agent:" + snapshot.AgentId, EventSeverity.Info, "maintenance.end",
+                    $"'{snapshot.AgentId}' ended its local maintenance window. Alerts and auto-restart are active again.");
 
             if (isNew)
                 events.Record("agent:" + snapshot.AgentId, EventSeverity.Info, "agent.registered",

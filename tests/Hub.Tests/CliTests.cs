@@ -82,9 +82,11 @@ internal sealed class Proc : IDisposable
 
     public string Output { get { lock (_log) return _log.ToString(); } }
 
-    public static (int Exit, string Output) Hub(Dictionary<string, string>? env, params string[] args)
+    public static (int Exit, string Output) Hub(Dictionary<string, string>? env, params string[] args) => Run(HubDll, env, args);
+
+    public static (int Exit, string Output) Run(string dll, Dictionary<string, string>? env, params string[] args)
     {
-        using var p = new Proc(HubDll, env, args);
+        using var p = new Proc(dll, env, args);
         Assert.True(p._p.WaitForExit(60_000), "the hub did not exit");
         p._p.WaitForExit();
         return (p._p.ExitCode, p.Output);

@@ -115,6 +115,14 @@ public class IngestTests
         await H.Until(() => Task.FromResult(web.Bodies.Any(b => b.Contains("A2svc"))));
         await H.Until(async () => (await H.Events(admin, "alert.webhook")).Count == 1);
         Assert.DoesNotContain(web.Bodies, b => b.Contains("A1svc"));
+
+        // a report without local maintenance ends the agent's own window; a pause set on the hub stays
+        (await admin.PostAsJsonAsync("/api/agents/a1/pause", new { minutes = 5 })).EnsureSuccessStatusCode();
+        s.LocalMaintenanceUntilUtc = null;
+        ack = await (await H.Ingest(c, k1, s)).Json();
+        Assert.Single(await H.Events(admin, "maintenance.end"));
+        paused = ack.GetProperty("remediationPausedUntilUtc").GetDateTime().ToUniversalTime();
+        Assert.InRange(paused, DateTime.UtcNow.AddMinutes(4), DateTime.UtcNow.AddMinutes(6));
     }
 
     [Fact]

@@ -136,9 +136,10 @@ public class Worker : BackgroundService
             Inventory = CollectInventory(),
             Tags = _options.Tags,
 
-            // Surfaced on the fleet board so a local pause (anything that writes the shared
-            // flag file) shows on the tiles.
-            LocalMaintenanceUntilUtc = MaintenanceState.Load().Active(DateTime.UtcNow),
+            // Surfaced on the fleet board so a pause set on the machine itself (`maintenance
+            // start`, Source "local") shows on the tiles; a hub pause mirrored into the flag file
+            // is not sent back, or the hub would reopen it after a resume.
+            LocalMaintenanceUntilUtc = MaintenanceState.Load() is { Source: "local" } local ? local.Active(DateTime.UtcNow) : null,
         };
 
         foreach (var watcher in _watchers)
@@ -268,8 +269,10 @@ public class Worker : BackgroundService
                 if (hubPausedUntil is { } until)
                 {
                     // Only a later hub deadline replaces the file; an earlier one leaves a longer
-                    // local window in place.
-                    if (state.PausedUntilUtc is not { } localUntil || until > localUntil)
+                    // local window in place. A running local window is never replaced: the hub's
+                    // echo of it ends a little later, and `maintenance stop` must still end it.
+                    if ((state.Source != "local" || state.Active(DateTime.UtcNow) is null)
+                        && (state.PausedUntilUtc is not { } localUntil || until > localUntil))
                         new MaintenanceState { PausedUntilUtc = until, Source = "hub" }.Save();
                 }
                 else if (state.Source == "hub")
