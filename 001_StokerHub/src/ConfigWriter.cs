@@ -63,7 +63,8 @@ public static class ConfigWriter
             // Applied before the database path is recorded; on failure only a warning is printed
             // and the path is still written.
             RestrictToAdmins(dir);
-            EnsureObject(root, "Database")["Path"] = Path.Combine(dir, "stoker.db");
+            // The full path, since the hub may start from another working directory (as a service).
+            EnsureObject(root, "Database")["Path"] = Path.Combine(Path.GetFullPath(dir), "stoker.db");
         });
 
         var hub = EnsureObject(root, "Hub");

@@ -410,9 +410,19 @@ public class MaintenanceService
             // the cache reloads. For example, a start of 10:00 and a now of 10:37:40 give 37
             // minutes, so the window now ends at 10:37. Max(0, …) keeps the stored duration from
             // going negative if now reads earlier than start.
-            cmd.Parameters.AddWithValue("$dur", (int)Math.Max(0, Math.Floor((now - start).TotalMinutes)));
+            var dur = (int)Math.Max(0, Math.Floor((now - start).TotalMinutes));
+            cmd.Parameters.AddWithValue("$dur", dur);
             cmd.Parameters.AddWithValue("$id", w.Id);
             cmd.ExecuteNonQuery();
+
+            // The open verification runs of this occurrence follow the new end, so they are
+            // checked at the new end plus their grace.
+            using var runs = conn.CreateCommand();
+            runs.CommandText = "UPDATE maintenance_runs SET ends_utc = $ends WHERE window_id = $id AND started_utc = $s AND closed_utc IS NULL";
+            runs.Parameters.AddWithValue("$ends", Db.Iso(start.AddMinutes(dur)));
+            runs.Parameters.AddWithValue("$id", w.Id);
+            runs.Parameters.AddWithValue("$s", Db.Iso(start));
+            runs.ExecuteNonQuery();
         }
         Invalidate();
         return ended.Count;

@@ -574,24 +574,12 @@ public class Program
             bool isNew = true;
             using (var conn = db.Open())
             {
-                // only transitions offline → online produce an "agent.online" event; the common
-                // steady-state path (already online) stays one cheap UPDATE with no event churn
-                using (var cmd = conn.CreateCommand())
-                {
-                    // This conditional UPDATE both flips the flag and tells us whether it was 0
-                    // before. If it touches one row, the agent was offline.
-                    cmd.CommandText = "UPDATE agents SET online = 1 WHERE id = $id AND online = 0";
-                    cmd.Parameters.AddWithValue("$id", snapshot.AgentId);
-                    wasOffline = cmd.ExecuteNonQuery() == 1;
-                }
-
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "SELECT COUNT(*) FROM agents WHERE id = $id";
                     cmd.Parameters.AddWithValue("$id", snapshot.AgentId);
-                    // The existence check has to come after that UPDATE, and it is not atomic with
-                    // the INSERT below. Two first reports arriving together could both be treated
-                    // as new.
+                    // The existence check is not atomic with the INSERT below. Two first reports
+                    // arriving together could both be treated as new.
                     isNew = Convert.ToInt64(cmd.ExecuteScalar()) == 0;
                 }
 
@@ -641,6 +629,18 @@ public class Program
                 // When an agent is accepted again, its entry is removed, so it gets a fresh event
                 // if it goes over the limit later.
                 lock (licenseRejected) licenseRejected.Remove(snapshot.AgentId); // back under the limit
+
+                // only transitions offline → online produce an "agent.online" event; the common
+                // steady-state path (already online) stays one cheap UPDATE with no event churn.
+                // It runs only once the report is accepted: a declined report leaves the row as it is
+                using (var cmd = conn.CreateCommand())
+                {
+                    // This conditional UPDATE both flips the flag and tells us whether it was 0
+                    // before. If it touches one row, the agent was offline.
+                    cmd.CommandText = "UPDATE agents SET online = 1 WHERE id = $id AND online = 0";
+                    cmd.Parameters.AddWithValue("$id", snapshot.AgentId);
+                    wasOffline = cmd.ExecuteNonQuery() == 1;
+                }
 
                 using (var cmd = conn.CreateCommand())
                 {
@@ -1035,6 +1035,7 @@ public class Program
                     w.DurationMinutes, w.PauseRemediation, w.VerifyReturn, w.MuteDisk, w.GraceMinutes, w.IgnoreServices,
                     w.Enabled, w.CreatedBy,
                     activeUntil = m.ActiveWindowEnd(w, now),
+                    nextStartUtc = w.NextOccurrence(now)?.start,
                     nextEndsUtc = m.NextWindowEnd(w, now),
                 })
             }, json);

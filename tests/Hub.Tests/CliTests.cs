@@ -8,7 +8,7 @@ namespace Stoker.Hub.Tests;
 public class CliTests
 {
     [Fact]
-    public void Configure_writes_appsettings_from_the_template_and_a_rerun_keeps_earlier_values()
+    public async Task Configure_writes_appsettings_from_the_template_and_a_rerun_keeps_earlier_values()
     {
         var dir = Directory.CreateTempSubdirectory("stoker-cfg-").FullName;
         try
@@ -38,6 +38,13 @@ public class CliTests
             Assert.Equal(120, (int)j["Hub"]!["AgentOfflineAfterSeconds"]!);
             Assert.Equal(Path.Combine(data, "stoker.db"), (string?)j["Database"]!["Path"]);
             Assert.Equal(2, j["Hub"]!["ReverseProxy"]!["KnownProxies"]!.AsArray().Count);
+
+            // a --data-dir relative to the working directory (the temp folder) is written in full,
+            // so the hub started from another working directory finds its database
+            var relative = Path.GetRelativePath(Path.GetTempPath(), Path.Combine(dir, "relative"));
+            Assert.Equal(0, Proc.Hub(null, "--configure", "--config", config, "--data-dir", relative).Exit);
+            using var started = new TestHub((string)JsonNode.Parse(File.ReadAllText(config))!["Database"]!["Path"]!);
+            Assert.True((await started.Client().Json("/api/auth/status")).GetProperty("needsSetup").GetBoolean());
         }
         finally { Directory.Delete(dir, true); }
     }

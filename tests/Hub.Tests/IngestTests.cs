@@ -144,21 +144,38 @@ public class IngestTests
         var path = Path.Combine(Path.GetTempPath(), "stoker-old-" + Guid.NewGuid().ToString("N") + ".db");
         var db = new Db(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Database:Path"] = path }).Build());
         EventService.Insert(db, "hub", EventSeverity.Info, "test.old", "old row", DateTime.UtcNow.AddDays(-40));
+        // a1 and a2 were registered before the trial ran out; a2 has gone offline since
+        using (var conn = db.Open())
+            foreach (var (id, online) in new[] { ("a1", 1), ("a2", 0) })
+            {
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "INSERT INTO agents (id, hostname, last_seen, online, snapshot) VALUES ($id, $id, $seen, $online, $snap)";
+                cmd.Parameters.AddWithValue("$id", id);
+                cmd.Parameters.AddWithValue("$seen", Db.Iso(DateTime.UtcNow.AddHours(-1)));
+                cmd.Parameters.AddWithValue("$online", online);
+                cmd.Parameters.AddWithValue("$snap", "{}");
+                cmd.ExecuteNonQuery();
+            }
         using var hub = new TestHub(path);
         var a = await hub.Admin();
         var status = await a.Json("/api/license");
         Assert.Equal("Free", status.GetProperty("state").GetString());
         Assert.Equal(1, status.GetProperty("maxAgents").GetInt32());
         var c = hub.Client();
-        string k1 = await hub.NewApiKey(a), k2 = await hub.NewApiKey(a);
+        string k1 = await hub.NewApiKey(a), k2 = await hub.NewApiKey(a), k3 = await hub.NewApiKey(a);
         (await H.Ingest(c, k1, H.Snap("a1"))).EnsureSuccessStatusCode();
+        // the one registered later is declined, and its row stays as it was: offline
         for (int i = 0; i < 2; i++)
         {
             var r = await H.Ingest(c, k2, H.Snap("a2"));
             Assert.Equal(HttpStatusCode.Forbidden, r.StatusCode);
             Assert.Contains("agent limit reached", await r.Content.ReadAsStringAsync());
         }
-        Assert.Single(await H.Events(a, "license.limit")); // one event per refused agent
+        var a2 = (await a.Json("/api/overview")).GetProperty("agents").EnumerateArray().Single(x => x.GetProperty("id").GetString() == "a2");
+        Assert.False(a2.GetProperty("online").GetBoolean());
+        // a new one is not registered
+        Assert.Equal(HttpStatusCode.Forbidden, (await H.Ingest(c, k3, H.Snap("a3"))).StatusCode);
+        Assert.Equal(2, (await H.Events(a, "license.limit")).Count); // one event per refused agent
         Assert.Equal(HttpStatusCode.OK, (await H.Ingest(c, k1, H.Snap("a1"))).StatusCode); // the first keeps reporting
     }
 }

@@ -123,6 +123,7 @@ public class MaintenanceWindowTests
         var until = w.GetProperty("activeUntil").GetDateTime();
         Assert.InRange(until, DateTime.UtcNow.AddMinutes(48), DateTime.UtcNow.AddMinutes(51));
         Assert.Equal(until.AddDays(1), w.GetProperty("nextEndsUtc").GetDateTime());
+        Assert.Equal(until.AddDays(1).AddMinutes(-60), w.GetProperty("nextStartUtc").GetDateTime());
 
         body["durationMinutes"] = 90;
         (await c.PutAsJsonAsync($"/api/maintenance/windows/{id}", body)).EnsureSuccessStatusCode();
@@ -133,6 +134,7 @@ public class MaintenanceWindowTests
         w = (await Windows(c))[0];
         Assert.Equal(JsonValueKind.Null, w.GetProperty("activeUntil").ValueKind);
         Assert.Equal(JsonValueKind.Null, w.GetProperty("nextEndsUtc").ValueKind);
+        Assert.Equal(JsonValueKind.Null, w.GetProperty("nextStartUtc").ValueKind);
 
         Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/api/maintenance/windows/{id}")).StatusCode);
         Assert.Equal(0, (await Windows(c)).GetArrayLength());

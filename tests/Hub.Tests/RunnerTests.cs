@@ -107,4 +107,24 @@ public class RunnerTests
         Assert.True(await HasEvent(admin, "agent:ok", "maintenance.verified"));
         Assert.True(await HasEvent(admin, "agent:down", "maintenance.failed"));
     }
+
+    [Fact]
+    public async Task A_window_ended_early_has_its_run_verified_at_the_new_end()
+    {
+        using var hub = new TestHub();
+        var admin = await hub.Admin();
+        var agent = await Agent(hub, admin);
+        await Report(agent, "a1", ("Spooler", "Running"));
+        hub.Service<MaintenanceService>().Create(new MaintenanceWindow
+        {
+            Name = "long", ScopeKind = "agent", ScopeValue = "a1", StartSpec = Db.Iso(DateTime.UtcNow), DurationMinutes = 60,
+            VerifyReturn = true, GraceMinutes = 0,
+        });
+        await H.Until(async () => (await admin.Json("/api/maintenance/runs")).GetProperty("runs").GetArrayLength() == 1);
+        (await admin.DeleteAsync("/api/agents/a1/pause")).EnsureSuccessStatusCode();
+        JsonElement run = default;
+        await H.Until(async () => (run = (await admin.Json("/api/maintenance/runs")).GetProperty("runs")[0]).GetProperty("closedUtc").ValueKind == JsonValueKind.String);
+        Assert.Equal("ok", run.GetProperty("outcome").GetString());
+        Assert.True(run.GetProperty("endsUtc").GetDateTime() <= DateTime.UtcNow);
+    }
 }
