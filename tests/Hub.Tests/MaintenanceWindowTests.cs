@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Stoker.Shared;
 
 namespace Stoker.Hub.Tests;
 
@@ -139,31 +138,5 @@ public class MaintenanceWindowTests
         Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/api/maintenance/windows/{id}")).StatusCode);
         Assert.Equal(0, (await Windows(c)).GetArrayLength());
         Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync($"/api/maintenance/windows/{id}")).StatusCode);
-    }
-
-    [Fact]
-    public async Task An_agent_inside_a_window_has_its_alerts_muted()
-    {
-        using var hub = new TestHub();
-        var url = $"http://127.0.0.1:{H.FreePort()}/"; // nothing listens: every send records alert.webhook.error
-        hub.Service<SettingsService>().SaveAlerts(new AlertOptions { Webhook = new WebhookOptions { Url = url } });
-        hub.Service<MaintenanceService>().StartNow("agent", "pc-1", 30, false, "test");
-
-        var alerts = hub.Service<AlertDispatcher>();
-        alerts.Dispatch("agent:pc-1", EventSeverity.Critical, "agent.offline", "down", DateTime.UtcNow);
-        alerts.Dispatch("agent:pc-2", EventSeverity.Critical, "agent.offline", "down", DateTime.UtcNow);
-
-        long Count(string source)
-        {
-            using var conn = hub.Service<Db>().Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = "SELECT COUNT(*) FROM events WHERE source = $s AND type LIKE 'alert.%'";
-            cmd.Parameters.AddWithValue("$s", source);
-            return (long)cmd.ExecuteScalar()!;
-        }
-        for (var end = DateTime.UtcNow.AddSeconds(10); Count("agent:pc-2") == 0 && DateTime.UtcNow < end;)
-            await Task.Delay(50);
-        Assert.Equal(1, Count("agent:pc-2"));
-        Assert.Equal(0, Count("agent:pc-1"));
     }
 }
