@@ -255,8 +255,9 @@ public class Program
                         || p.Equals("/api/auth/password", StringComparison.OrdinalIgnoreCase);
                     // For read-only accounts even a GET is blocked on settings, API keys and
                     // users, because those reads expose admin data. Everything else is readable.
+                    // The key list is matched with or without a trailing slash, as routing serves both.
                     bool adminControl = method == "GET" && (p.StartsWith("/api/settings", StringComparison.OrdinalIgnoreCase)
-                        || p.Equals("/api/keys", StringComparison.OrdinalIgnoreCase)
+                        || p.TrimEnd('/').Equals("/api/keys", StringComparison.OrdinalIgnoreCase)
                         || p.StartsWith("/api/users", StringComparison.OrdinalIgnoreCase));
                     // Self-service paths are exempt only from the mutating rule. A read-only user
                     // can still log out or change their own password.
@@ -1193,10 +1194,9 @@ public class Program
         // A leading tab or carriage return is escaped too. For example, "=SUM(A1)" is written as
         // "'=SUM(A1)".
         if (s.Length > 0 && "=+-@\t\r".Contains(s[0])) s = "'" + s;
-        // A field is quoted only when it contains a comma, a quote or a newline, and embedded
-        // quotes are doubled. A lone carriage return after the first character leaves the field
-        // unquoted.
-        return s.Contains(',') || s.Contains('"') || s.Contains('\n') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+        // A field is quoted when it contains a comma, a quote, a newline or a carriage return, and
+        // embedded quotes are doubled.
+        return s.Contains(',') || s.Contains('"') || s.Contains('\n') || s.Contains('\r') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
     }
 
 }

@@ -304,12 +304,11 @@ public class SettingsService
 
     private void ReloadChecks()
     {
-        var checks = LoadChecks();
         lock (_lock)
         {
-            _checks = checks;
-            // The list is swapped whole under the lock, so readers holding the old list never see
-            // it change.
+            // The list is read and swapped whole under the lock, so a slower reload can't put back
+            // an older list, and readers holding the old list never see it change.
+            _checks = LoadChecks();
             _checksVersion++;
         }
     }

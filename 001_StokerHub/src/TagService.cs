@@ -27,9 +27,9 @@ public class TagService
     /// <summary>Every agent's tags in one query (agent id → its tags, alphabetical).</summary>
     public Dictionary<string, List<string>> All()
     {
-        // Keyed case-insensitively, so ids that differ only in case share one list; the ORDER BY
-        // keeps each list alphabetical as it is filled.
-        var map = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        // Keyed by the exact id, as ForAgent matches it; the ORDER BY keeps each list alphabetical
+        // as it is filled.
+        var map = new Dictionary<string, List<string>>();
         using var conn = _db.Open();
         using var c = conn.CreateCommand();
         c.CommandText = "SELECT agent_id, tag FROM agent_tags ORDER BY agent_id, tag";

@@ -104,7 +104,8 @@ public class UpdateService : BackgroundService
     }
 
     /// <summary>Runs a feed check now (the Settings "check now" button, and the daily
-    /// tick). A failed check keeps the last-known result and records the error.</summary>
+    /// tick). A failed check keeps the last-known result and records the error; a cancelled one
+    /// records nothing.</summary>
     public async Task<UpdateStatus> CheckNowAsync(CancellationToken ct = default)
     {
         // The check time is recorded even when the check fails, so a failing feed is retried a day
@@ -126,7 +127,7 @@ public class UpdateService : BackgroundService
                 result.PublishedUtc = m.PublishedUtc;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             result.LastError = ex.Message;
             CarryForwardLastKnown(result);

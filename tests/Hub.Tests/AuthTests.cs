@@ -69,6 +69,7 @@ public class AuthTests
         Assert.Equal(HttpStatusCode.Forbidden, post.StatusCode);
         Assert.Contains("Read-only access", await post.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Forbidden, (await bob.GetAsync("/api/settings")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await bob.GetAsync("/api/keys/")).StatusCode);
         (await bob.PostAsJsonAsync("/api/auth/password", new { current = "bob-pw", @new = "bob-pw2" })).EnsureSuccessStatusCode();
         (await bob.PostAsync("/api/auth/logout", null)).EnsureSuccessStatusCode();
         (await bob.PostAsJsonAsync("/api/auth/login", new { username = "bob", password = "bob-pw2" })).EnsureSuccessStatusCode();
