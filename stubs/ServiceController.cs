@@ -26,8 +26,8 @@ public class ServiceController : IDisposable
     public string DisplayName => Entry().DisplayName ?? Entry().Name;
 
     /// <summary>Read once and kept until Refresh, as the real controller does.</summary>
-    public ServiceControllerStatus Status => _status ??= StubServices.IsRunning(Entry().Name)
-        ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+    public ServiceControllerStatus Status => _status ??= !StubServices.IsRunning(Entry().Name) ? ServiceControllerStatus.Stopped
+        : StubServices.IsStopping(Entry().Name) ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Running;
 
     public void Start() => StubServices.Start(Entry());
     public void Stop() => StubServices.Stop(Entry());
@@ -56,16 +56,18 @@ public class ServiceController : IDisposable
 }
 
 /// <summary>
-/// The stub services table (JSON array of {name, displayName, command, startMode, delayedAutoStart}
-/// at $STOKER_STUB_SERVICES, else stub-services.json beside the agent) and the processes started
-/// from it, shared by every controller and WMI query in the process.
+/// The stub services table (JSON array of {name, displayName, command, startMode, delayedAutoStart,
+/// hangsOnStop} at $STOKER_STUB_SERVICES, else stub-services.json beside the agent) and the processes
+/// started from it, shared by every controller and WMI query in the process. A service that hangs on
+/// stop stays StopPending, refusing further stops, until its process ends.
 /// </summary>
 internal static class StubServices
 {
-    internal record Entry(string Name, string? DisplayName, string Command, string StartMode = "Manual", bool DelayedAutoStart = false);
+    internal record Entry(string Name, string? DisplayName, string Command, string StartMode = "Manual", bool DelayedAutoStart = false, bool HangsOnStop = false);
 
     private static readonly object Lock = new();
     private static readonly Dictionary<string, Process> Running = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly HashSet<string> Stopping = new(StringComparer.OrdinalIgnoreCase);
     private static List<Entry> _table = [];
     private static (string, DateTime) _loaded;
 
@@ -99,6 +101,12 @@ internal static class StubServices
 
     public static bool IsRunning(string name) => Pid(name) != 0;
 
+    public static bool IsStopping(string name)
+    {
+        lock (Lock)
+            return Stopping.Contains(name);
+    }
+
     public static void Start(Entry service)
     {
         lock (Lock)
@@ -111,6 +119,7 @@ internal static class StubServices
             psi.ArgumentList.Add("-c");
             psi.ArgumentList.Add($"exec {service.Command} </dev/null >/dev/null 2>&1");
             Running[service.Name] = Process.Start(psi)!;
+            Stopping.Remove(service.Name);
         }
     }
 
@@ -120,7 +129,12 @@ internal static class StubServices
         {
             if (!Running.TryGetValue(service.Name, out var p) || p.HasExited)
                 throw new InvalidOperationException($"Cannot stop service {service.Name}: the service has not been started.");
-            p.Kill(entireProcessTree: true);
+            if (Stopping.Contains(service.Name))
+                throw new InvalidOperationException($"Cannot stop service {service.Name}: the service cannot accept control messages at this time.");
+            if (service.HangsOnStop)
+                Stopping.Add(service.Name);
+            else
+                p.Kill(entireProcessTree: true);
         }
     }
 }

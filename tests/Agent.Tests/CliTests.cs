@@ -47,8 +47,17 @@ public class MaintenanceTests
             Assert.False(File.Exists(MaintenanceState.Path));
             MaintenanceState.RunCli(["maintenance", "status"]);
             Assert.EndsWith("Maintenance off." + Environment.NewLine, output.ToString());
+
+            // a flag file that can't be written fails the command instead of reporting maintenance on
+            Directory.CreateDirectory(MaintenanceState.Path);
+            Assert.ThrowsAny<SystemException>(() => MaintenanceState.RunCli(["maintenance", "start"]));
+            Assert.DoesNotContain("Maintenance on for 60 min", output.ToString());
         }
-        finally { Console.SetOut(console); }
+        finally
+        {
+            Console.SetOut(console);
+            if (Directory.Exists(MaintenanceState.Path)) Directory.Delete(MaintenanceState.Path);
+        }
     }
 }
 

@@ -9,11 +9,12 @@ namespace Agent.Tests;
 // Stand-in services (stubs/ServiceController.cs): each is a command run as a real process.
 public class ServiceWatcherTests : IDisposable
 {
-    private static readonly string[] Names = ["svc-a", "svc-b", "svc-mem"];
+    private static readonly string[] Names = ["svc-a", "svc-b", "svc-mem", "svc-hang"];
 
     static ServiceWatcherTests() => File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "stub-services.json"), """
         [{ "name": "svc-a", "command": "sleep 60" }, { "name": "svc-b", "command": "sleep 60" },
-         { "name": "svc-mem", "command": "perl -e '$x = \"x\" x 100000000; sleep 60'" }]
+         { "name": "svc-mem", "command": "perl -e '$x = \"x\" x 100000000; sleep 60'" },
+         { "name": "svc-hang", "command": "sleep 60", "hangsOnStop": true }]
         """);
 
     private readonly ConcurrentQueue<AgentEvent> _events = new();
@@ -87,6 +88,22 @@ public class ServiceWatcherTests : IDisposable
         Until(() => watcher.Poll().RuleState == RuleState.Restarting);
         Assert.Contains("memory", _events.Single(e => e.Type == "service.restarting").Message);
         Until(() => Types().Contains("service.restarted"));
+        Until(() => watcher.Poll().Pid is { } pid && pid != first);
+    }
+
+    [Fact]
+    public void Service_wedged_in_stop_pending_is_killed_and_started_again()
+    {
+        new ServiceController("svc-hang").Start();
+        var watcher = Watch(new ServiceRule { Name = "svc-hang", StuckSeconds = 1, RestartTimeoutSeconds = 5 });
+        var first = watcher.Poll().Pid;
+        Assert.NotNull(first);
+        new ServiceController("svc-hang").Stop();
+        Assert.Equal(ServiceControllerStatus.StopPending, Status("svc-hang"));
+
+        Until(() => watcher.Poll().RuleState == RuleState.Restarting);
+        Until(() => Types().Any(t => t is "service.restarted" or "service.restart_failed"));
+        Assert.Equal(["service.stuck", "service.restarting", "service.killed", "service.restarted"], Types());
         Until(() => watcher.Poll().Pid is { } pid && pid != first);
     }
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Stoker.Hub.Tests;
 
@@ -53,10 +54,19 @@ public class EndToEndTests
             var pid = await RunningPid(web, id, 0, Logs);
 
             // a pause on the hub holds the agent's auto-restart, mirrored into its maintenance file
-            (await web.PostAsJsonAsync($"/api/agents/{id}/pause", new { minutes = 5 })).EnsureSuccessStatusCode();
+            var windowId = (await (await web.PostAsJsonAsync($"/api/agents/{id}/pause", new { minutes = 5 })).Json()).GetProperty("windowId").GetInt64();
             await H.Until(async () => await AgentSaid(web, id, "Auto-restart paused for 'stoker-e2e-svc'") == 1, 30, Logs);
             var state = JsonDocument.Parse(File.ReadAllText(written[0])).RootElement;
             Assert.Equal("hub", state.GetProperty("source").GetString());
+
+            // the hub shortening its pause shortens the mirrored deadline too
+            var window = JsonNode.Parse((await web.Json("/api/maintenance/windows")).GetProperty("windows").EnumerateArray()
+                .Single(w => w.GetProperty("id").GetInt64() == windowId).GetRawText())!;
+            window["durationMinutes"] = 2;
+            (await web.PutAsJsonAsync($"/api/maintenance/windows/{windowId}", window)).EnsureSuccessStatusCode();
+            var hubUntil = state.GetProperty("pausedUntilUtc").GetDateTime();
+            await H.Until(() => Task.FromResult(File.ReadAllText(written[0]) is var text && text.Length > 0
+                && JsonDocument.Parse(text).RootElement.GetProperty("pausedUntilUtc").GetDateTime() < hubUntil.AddMinutes(-2)), 30, Logs);
 
             // a resume on the hub holds: no window reopened from the agent's report, and a killed service is restarted
             (await web.DeleteAsync($"/api/agents/{id}/pause")).EnsureSuccessStatusCode();

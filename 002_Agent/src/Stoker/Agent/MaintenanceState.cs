@@ -32,16 +32,16 @@ public class MaintenanceState
         catch { return new(); }
     }
 
+    // A file that can't be written or deleted throws, so `maintenance start|stop` fails instead
+    // of reporting a change that was not saved.
     public void Save()
     {
-        try { File.WriteAllText(Path, JsonSerializer.Serialize(this, Json)); }
-        catch { /* best effort */ }
+        File.WriteAllText(Path, JsonSerializer.Serialize(this, Json));
     }
 
     public static void Clear()
     {
-        try { if (File.Exists(Path)) File.Delete(Path); }
-        catch { }
+        if (File.Exists(Path)) File.Delete(Path);
     }
 
     /// <summary>End of the active pause in UTC, or null when inactive.</summary>

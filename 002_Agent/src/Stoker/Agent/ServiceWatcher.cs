@@ -411,7 +411,9 @@ public class ServiceWatcher
                 controller.Stop();
                 controller.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
             }
-            catch (System.ServiceProcess.TimeoutException)
+            // A stop refused while the service is wedged in a pending state is handled the same way.
+            catch (Exception ex) when (ex is System.ServiceProcess.TimeoutException
+                || (ex is InvalidOperationException && controller.Status != ServiceControllerStatus.Running))
             {
                 // Kills only the PID last seen by sampling; if none is known, the code simply
                 // waits 10 s more and times out again if it is still not stopped.
@@ -440,8 +442,12 @@ public class ServiceWatcher
         var safe = _rule.Name.Replace("\\", "\\\\").Replace("'", "\\'");
         using var searcher = new ManagementObjectSearcher(
             $"SELECT ProcessId FROM Win32_Service WHERE Name = '{safe}'");
-        foreach (ManagementObject service in searcher.Get())
-            return Convert.ToInt32(service["ProcessId"]);
+        using var results = searcher.Get();
+        foreach (ManagementObject service in results)
+        {
+            using (service)
+                return Convert.ToInt32(service["ProcessId"]);
+        }
         return 0;
     }
 

@@ -194,7 +194,8 @@ public class Worker : BackgroundService
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Name, StartMode, DelayedAutoStart FROM Win32_Service");
-            foreach (ManagementBaseObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementBaseObject row in rows)
             {
                 using (row)
                 {
@@ -268,19 +269,21 @@ public class Worker : BackgroundService
                 var state = MaintenanceState.Load();
                 if (hubPausedUntil is { } until)
                 {
-                    // Only a later hub deadline replaces the file; an earlier one leaves a longer
-                    // local window in place. A running local window is never replaced: the hub's
-                    // echo of it ends a little later, and `maintenance stop` must still end it.
+                    // Only a later hub deadline replaces a local file; an earlier one leaves a longer
+                    // local window in place, while a mirrored hub deadline follows the hub. A running
+                    // local window is never replaced: the hub's echo of it ends a little later, and
+                    // `maintenance stop` must still end it.
                     if ((state.Source != "local" || state.Active(DateTime.UtcNow) is null)
-                        && (state.PausedUntilUtc is not { } localUntil || until > localUntil))
+                        && (state.Source == "hub" || state.PausedUntilUtc is not { } localUntil || until > localUntil))
                         new MaintenanceState { PausedUntilUtc = until, Source = "hub" }.Save();
                 }
                 else if (state.Source == "hub")
                     MaintenanceState.Clear();
             }
         }
-        catch
+        catch (Exception ex)
         {
+            _log.LogWarning("Could not apply the hub's reply: {Error}", ex.Message);
             return;
         }
 
