@@ -123,7 +123,7 @@ public class Db
                 offline_to_utc TEXT NULL
             );
             -- The runner claims an occurrence by INSERT: this index is what makes two overlapping
-            -- ticks (or two hub threads) unable to open the same run twice. See ARCHITECTURE §13a.
+            -- ticks (or two hub threads) unable to open the same run twice.
             CREATE UNIQUE INDEX IF NOT EXISTS ux_runs_occurrence
                 ON maintenance_runs(window_id, agent_id, started_utc);
             CREATE INDEX IF NOT EXISTS ix_runs_open ON maintenance_runs(closed_utc);

@@ -43,7 +43,7 @@ public class MaintenanceService
             new(false, null, null, false, new List<MaintenanceWindow>());
     }
 
-    // ── Queries (the services contract) ──────────────────────────────
+    // ── Queries ──────────────────────────────────────────────────────
 
     // Everything right now for one agent: whether it's covered, when the
     // latest active window ends, and whether any covering window still
@@ -322,12 +322,12 @@ public class MaintenanceService
         cmd.Parameters.AddWithValue("$off", w.OffsetDays);
         cmd.Parameters.AddWithValue("$tz", w.Timezone);
         cmd.Parameters.AddWithValue("$dur", w.DurationMinutes);
-        cmd.Parameters.AddWithValue("$pause", w.PauseRemediation != false ? 1 : 0);
-        cmd.Parameters.AddWithValue("$verify", w.VerifyReturn != false ? 1 : 0);
-        cmd.Parameters.AddWithValue("$disk", w.MuteDisk != false ? 1 : 0);
+        cmd.Parameters.AddWithValue("$pause", w.PauseRemediation ? 1 : 0);
+        cmd.Parameters.AddWithValue("$verify", w.VerifyReturn ? 1 : 0);
+        cmd.Parameters.AddWithValue("$disk", w.MuteDisk ? 1 : 0);
         cmd.Parameters.AddWithValue("$grace", w.GraceMinutes);
         cmd.Parameters.AddWithValue("$ignore", w.IgnoreServices ?? "");
-        cmd.Parameters.AddWithValue("$en", w.Enabled != false ? 1 : 0);
+        cmd.Parameters.AddWithValue("$en", w.Enabled ? 1 : 0);
     }
 
     public bool Delete(long id)
@@ -354,7 +354,7 @@ public class MaintenanceService
         return n;
     }
 
-    // ── One-shot windows (maintenance-windows plan) ──────────────────
+    // ── One-shot windows ─────────────────────────────────────────────
 
     // Start a one-shot window now (Start Maintenance). The duration is
     // clamped to between one minute and a week; the window starts now.

@@ -616,8 +616,8 @@ public class Program
                     // declined.
                     rank.CommandText = "SELECT COUNT(*) FROM agents WHERE rowid < (SELECT rowid FROM agents WHERE id = $id)";
                     rank.Parameters.AddWithValue("$id", snapshot.AgentId);
-                    int newer = Convert.ToInt32(rank.ExecuteScalar());
-                    if (newer >= license.MaxAgents)
+                    int earlier = Convert.ToInt32(rank.ExecuteScalar());
+                    if (earlier >= license.MaxAgents)
                     {
                         lock (licenseRejected)
                             if (licenseRejected.Add(snapshot.AgentId))

@@ -237,7 +237,10 @@ public class SettingsService
         using var conn = _db.Open();
         using var cmd = conn.CreateCommand();
         // No allow_shared value is given here, so new keys rely on the column default.
-        cmd.CommandText = "INSERT INTO api_keys (name, key_hash, created, revoked) VALUES ($n, $h, $c, 0);\r\nSELECT last_insert_rowid();";
+        cmd.CommandText = """
+            INSERT INTO api_keys (name, key_hash, created, revoked) VALUES ($n, $h, $c, 0);
+            SELECT last_insert_rowid();
+            """;
         cmd.Parameters.AddWithValue("$n", name);
         cmd.Parameters.AddWithValue("$h", HashKey(key));
         cmd.Parameters.AddWithValue("$c", Db.Iso(DateTime.UtcNow));

@@ -185,13 +185,13 @@ public class ServiceWatcher
             var cpuTime = process.TotalProcessorTime;
             if (_prevCpuSampleUtc != default)
             {
-                var wallMs = (now - _prevCpuSampleUtc).TotalSeconds;
-                if (wallMs > 0)
+                var wallSeconds = (now - _prevCpuSampleUtc).TotalSeconds;
+                if (wallSeconds > 0)
                 {
                     var cpuDelta = (cpuTime - _prevCpuTime).TotalSeconds;
                     // Converts CPU-seconds per wall-second into a share of the whole machine: 2
                     // CPU-seconds over 5 s on 4 cores gives 2 / 5 / 4 * 100 = 10%.
-                    var percent = cpuDelta / wallMs / Environment.ProcessorCount * 100.0;
+                    var percent = cpuDelta / wallSeconds / Environment.ProcessorCount * 100.0;
                     status.CpuPercent = Math.Round(Math.Clamp(percent, 0, 100), 1);
                 }
             }
