@@ -12,12 +12,12 @@ public class EndToEndTests
     [Fact]
     public async Task The_agent_registers_reports_follows_hub_rules_and_ends_pauses_from_either_side()
     {
-        // the agent's build sits beside the hub's: 002_Agent/src/bin/<Configuration>/net10.0
+        // the agent's build sits beside the hub's: Stoker/Agent/bin/<Configuration>/net10.0
         var testBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = testBin;
         while (root is not null && !File.Exists(Path.Combine(root.FullName, "Stoker.slnx"))) root = root.Parent;
         Assert.NotNull(root);
-        var agentDir = Path.Combine(root.FullName, "002_Agent", "src", "bin", testBin.Parent!.Name, testBin.Name);
+        var agentDir = Path.Combine(root.FullName, "Stoker", "Agent", "bin", testBin.Parent!.Name, testBin.Name);
         var agentDll = Path.Combine(agentDir, "Stoker.Agent.dll");
         Assert.True(File.Exists(agentDll), "Build the agent first: " + agentDll);
         var written = new[] { "maintenance.json", "hub-rules.json" }.Select(f => Path.Combine(agentDir, f)).ToArray();
